@@ -1,0 +1,22 @@
+using torneTec.Common.MessageHandler;
+
+namespace torneTec.HostCoreServer.DownloadManagement.Messages
+{
+    /// <summary>
+    /// The plugin was not able to establish a connection to a target system. Serial NO and the IPV4-Address are parameters.
+    /// </summary>
+    public class ConnectionNotEstablishedMsg : BaseMessage
+    {
+        public ConnectionNotEstablishedMsg(string serialNumber, string ipAddress)
+            : base(Severity.Warning)
+        {
+            ModuleName = "DownloadPlugin_TypeA";
+            MainModuleNumber = 211;
+            SubModuleNumber = 49;
+            MessageCode = 32;
+            DialogFormat = DialogFormat.Yes | DialogFormat.No;
+            AddParameter(serialNumber);
+            AddParameter(ipAddress);
+        }
+    }
+}

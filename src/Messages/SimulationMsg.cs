@@ -1,0 +1,22 @@
+using torneTec.Common.MessageHandler;
+
+namespace torneTec.HostCoreServer.DownloadManagement.Messages
+{
+    /// <summary>
+    /// This text is used to signal that a hosted function has been mocked up. As this is only for demonstration purposes  
+    /// this errors will neither be presented on a console nor a dialog.  
+    /// </summary>
+    public class SimulationMsg : BaseMessage
+    {
+        public SimulationMsg(string functionName)
+            : base(Severity.Info)
+        {
+            ModuleName = "DownloadPlugin_TypeA";
+            MainModuleNumber = 211;
+            SubModuleNumber = 49;
+            MessageCode = 43;
+            DialogFormat = DialogFormat.OkImportant;
+            AddParameter(functionName);
+        }
+    }
+}

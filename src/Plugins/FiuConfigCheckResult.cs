@@ -1,0 +1,7 @@
+namespace torneTec.HostCoreServer.DownloadManagement.Plugins
+{
+    internal class FiuConfigCheckResult
+    {
+        internal bool HasInternalLoadRejectionChanges { get; set; }
+    }
+}
