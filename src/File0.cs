@@ -2,14 +2,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-using torneTec.HostCoreServer.HWSystem.Hil.Api;
 using torneTec.HostCoreServer.HWSystem.Hil.Download;
 using torneTec.HostCoreServer.HWSystem.Hil.Download.Interfaces;
 
 using torneTec.HostCoreServer.HWSystem.Frame;
 using torneTec.HostCoreServer.DeviceListProvider;
 using torneTec.HostCoreServer.HardwareDeviceAccess;
-using torneTec.HostCoreServer.DataModel;
 
 namespace torneTec.HostCoreServer.DownloadManagement.Plugins
 {

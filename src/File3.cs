@@ -1,16 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using torneTec.HostCoreServer.HWSystem.Hil.Api;
 using torneTec.HostCoreServer.HWSystem.Hil.Download;
 using torneTec.HostCoreServer.HWSystem.Hil.Download.Interfaces;
 
 using torneTec.Common.Foundation.BasicDataStructureInterfaces;
 using torneTec.HostCoreServer.HWSystem.Frame;
 using torneTec.HostCoreServer.DeviceListProvider;
-using torneTec.HostCoreServer.HWSystem.Plugin;
 using torneTec.HostCoreServer.HardwareDeviceAccess;
-using torneTec.HostCoreServer.DataModel;
 
 namespace torneTec.HostCoreServer.DownloadManagement.Plugins
 {
@@ -46,6 +43,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         string ApplicationName { get; }
         string HostSourcePath { get; }
         int NumberOfApplicationParts { get; }
+        bool PrepareForDownload();
         bool Matches(SmartHiLApplication loadedApp);
         bool ConflictsWith(SmartHiLApplication loadedApp);
 

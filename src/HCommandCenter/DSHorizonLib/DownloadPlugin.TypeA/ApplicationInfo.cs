@@ -1,5 +1,3 @@
-using torneTec.HostCoreServer.BuildResultAccess;
-using torneTec.HostCoreServer.DownloadManagement.BuildResultHelpers;
 using torneTec.HostCoreServer.HardwareDeviceAccess;
 using System;
 using System.Collections.Generic;
