@@ -33,6 +33,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             try
             {
                 this.buildResult = Plugins.BuildResult.Create(buildResultPath);
+                if (!this.buildResult.PrepareForDownload())
+                {
+                    throw new BuildResultAccessException("The build result can't be downloaded.");
+                }
             }
             catch (BuildResultAccessException ex)
             {

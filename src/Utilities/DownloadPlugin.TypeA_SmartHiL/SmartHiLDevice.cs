@@ -26,6 +26,16 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
     internal class SmartHiLDevice : IDisposable
     {
         /// <summary>
+        /// The identifier of the licence group of the firmware (Real-Time Library).
+        /// </summary>
+        private const string FirmwareGroupId = "SmartHiL_RTLib";
+
+        /// <summary>
+        /// The identifier of the licence group for using more than one core.
+        /// </summary>
+        private const string CoreGroupId = "SmartHiL_MultiCore";
+
+        /// <summary>
         /// The name of this SmartHiL device.
         /// </summary>
         private string name;
@@ -1387,6 +1397,26 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 return this.hybridDeviceHandle.HimDeviceHandle;
             }
+        }
+
+        /// <summary>
+        /// Gets the licence group of the firmware (Real-Time Library).
+        /// </summary>
+        /// <param name="disposedAction">The action called when the group is disposed.</param>
+        /// <returns>The licence group.</returns>
+        internal IDisposable GetFirmwareGroup(Action disposedAction)
+        {
+            return this.GetInfoGroup(() => FirmwareGroupId, disposedAction);
+        }
+
+        /// <summary>
+        /// Gets the licence group for using more than one core.
+        /// </summary>
+        /// <param name="disposedAction">The action called when the group is disposed.</param>
+        /// <returns>The licence group.</returns>
+        internal IDisposable GetCoreGroup(Action disposedAction)
+        {
+            return this.GetInfoGroup(() => CoreGroupId, disposedAction);
         }
 
         /// <summary>

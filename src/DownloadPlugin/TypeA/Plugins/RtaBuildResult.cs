@@ -112,6 +112,13 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         }
 
         /// <inheritdoc/>
+        bool IBuildResult.PrepareForDownload()
+        {
+            // 11.11.2016 Story(24391): The archive is read when its parts are needed.
+            return true;
+        }
+
+        /// <inheritdoc/>
         bool IBuildResult.Matches(SmartHiLApplication loadedApp)
         {
             this.ReadRtaFile();

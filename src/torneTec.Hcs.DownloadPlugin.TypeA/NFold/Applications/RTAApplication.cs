@@ -55,7 +55,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
             this.addressChanges = new Dictionary<string, string>();
 
             try {
-                using (Stream stream = ZipFileHelper.GetStreamFromZipEntry(this.rtaFile, Path.Combine(Path.GetDirectoryName(this.archivePath), "ResourceTable.map")))
+                using (Stream stream = ZipFileHelper.GetStreamFromZipEntry(this.rtaFile, Path.Combine(Path.GetDirectoryName(this.archivePath.Replace('\\', '/')), "ResourceTable.map")))
                 using (StreamReader reader = new StreamReader(stream)) {
                     bool isXMD = (reader.Peek() == '#');
                     if (isXMD) {
@@ -167,7 +167,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
             return fileName;
         }
 
-        private static bool IsInsideDirectory(string baseDir, string path) {
+        internal static bool IsInsideDirectory(string baseDir, string path) {
             string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
             if (!fullBase.EndsWith(Path.DirectorySeparatorChar.ToString()) && !fullBase.EndsWith(Path.AltDirectorySeparatorChar.ToString())) {
                 fullBase += Path.DirectorySeparatorChar;

@@ -49,6 +49,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
                 FiuType = entryParts[4];
                 FailureSimulationSettings = FiuConfigAccess.GetConfiguredEcuFaults(entryParts[5]);
                 LoadRejection = FiuConfigAccess.GetConfiguredLoadRejection(entryParts[6]);
+                ValidEntry = true;
             }
         }
     }
