@@ -26,6 +26,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
 
         internal static readonly DateTimeOffset BuildDate = new DateTimeOffset(2026, 11, 2, 10, 0, 0, TimeSpan.Zero);
 
+        internal static readonly DateTime LoadDate = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
+
         private static int lastAddress = 10;
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter messages = new StringWriter();
@@ -137,7 +139,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 foreach (var kvp in ids)
                 {
                     Assert.True(restriction.SetLevel(HimAccessRestrictionLevelAp.Download, kvp.Value));
-                    var info = new ApplicationInfo { Id = name + kvp.Key, BuildDate = BuildDate.UtcDateTime, GroupName = name, Path = "/builds/" + name + ".rta" };
+                    var info = new ApplicationInfo { Id = name + kvp.Key, BuildDate = BuildDate.UtcDateTime, LoadDate = LoadDate, GroupName = name, Path = "/builds/" + name + ".rta" };
                     other.ApplicationControl.SetInformation(kvp.Value, info, restriction);
                     other.ApplicationControl.AssignCoreIDs(kvp.Value, other.ApplicationControl.GetSystemCoreIDs(CoreSelection.Free).Take(1), restriction);
                     other.ApplicationControl.Load(kvp.Value, ApplicationTarget.Target, this.WriteFile(name + kvp.Key + ".rtap", "image"), restriction);
