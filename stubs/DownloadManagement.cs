@@ -226,12 +226,10 @@ namespace torneTec.HostCoreServer.DownloadManagement
         public ReadOnlyValue(string name, string unit, string value)
         {
             this.Name = name;
-            this.Unit = unit;
             this.Value = value;
         }
 
         public string Name { get; }
-        public string Unit { get; }
         public string Value { get; }
     }
 
@@ -240,11 +238,9 @@ namespace torneTec.HostCoreServer.DownloadManagement
         public LayoutStruct(string layoutFile, string context)
         {
             this.LayoutFile = layoutFile;
-            this.Context = context;
         }
 
         public string LayoutFile { get; }
-        public string Context { get; }
     }
 
     public enum ConfigurationStatus
