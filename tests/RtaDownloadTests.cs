@@ -50,6 +50,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                     Assert.Contains("AcquireCNRestrictionFailedMsg", host.Messages);
                 }
 
+                host.BeginSession(rta);
+                Assert.False(other.CreateAccessRestrictionHandle().SetLevel(HimAccessRestrictionLevelCn.Control));
+                host.Call(p => { p.EndDownloadSession(); return 0; });
+
                 var last = host.Progress.Last();
                 Assert.Equal(DownloadStatus.Finished, last.Status);
                 Assert.Equal(100, last.Progress);
@@ -111,6 +115,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 Assert.Contains("RtaIndexError", host.Messages);
                 Assert.Throws<BuildResultAccessException>(() => host.BeginSession(tooNew));
                 Assert.Contains("RtaFileTooNew", host.Messages);
+                using (var other = host.Device.OpenHandle())
+                {
+                    Assert.True(other.CreateAccessRestrictionHandle().SetLevel(HimAccessRestrictionLevelCn.Control));
+                }
 
                 host.BeginSession(host.Rta("NoTopology", new[] { Ch11 }, topology: null));
                 HardwareCompatibilityStates? states = null;

@@ -1328,6 +1328,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                     DownloadPlugin_SmartHiL.SubmitMessage(
                         new AcquireCNRestrictionFailedMsg(this.Name));
 
+                    this.ReleaseAccessRestrictions();
                     return false;
                 }
             }

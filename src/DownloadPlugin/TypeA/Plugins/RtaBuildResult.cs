@@ -114,7 +114,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         /// <inheritdoc/>
         bool IBuildResult.PrepareForDownload()
         {
-            // 11.11.2016 Story(24391): The archive is read when its parts are needed.
+            // Read the index now, so that a broken archive fails the session that holds the device.
+            this.ReadRtaFile();
             return true;
         }
 
