@@ -203,6 +203,12 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 Assert.Equal(new uint[] { 2, 3 }, parts.SelectMany(part => part.Cores));
                 Assert.All(parts, part => Assert.Equal(ApplicationState.Stopped, part.Info.State));
                 Assert.Contains("ApplStoppedMsg: Demo", host.Messages);
+
+                // Version 1: the image is named by its file name, without the folder written with '\'.
+                rta = host.Rta("Gate", new[] { Ch11 }, version: 1);
+                host.WriteFile("Gate.acm", "App1: 1\n");
+                Assert.Equal(PluginActionResult.Succeeded, host.Download(rta, false, out app));
+                Assert.Equal(new uint[] { 1 }, host.Device.GetPart((uint)app.ApplicationParts.Cast<IApplicationPart>().Single().LowLevelId).Cores);
             }
         }
 

@@ -29,7 +29,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
             this.index = 1;
             this.id = "";
             this.archivePath = path;
-            this.name = Path.GetFileNameWithoutExtension(path);
+            this.name = Path.GetFileNameWithoutExtension(path.Replace('\\', '/'));
         }
 
         internal RtaApplicationBinary(uint index, string id, string path, string name) {
