@@ -96,6 +96,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 host.Device.Disconnect();
 
                 Assert.Contains("ConnectionLostMsg", host.Messages);
+                Assert.Throws<DeviceAccessException>(() => host.TargetDevice.Handle);
                 host.WaitFor(events => events.Count(e => e.Action == ApplicationAction.Removed) == 2);
                 Assert.Empty(host.Call(p => p.GetLoadedApplications()));
 

@@ -54,9 +54,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 Assert.False(other.CreateAccessRestrictionHandle().SetLevel(HimAccessRestrictionLevelCn.Control));
                 host.Call(p => { p.EndDownloadSession(); return 0; });
 
-                var last = host.Progress.Last();
-                Assert.Equal(DownloadStatus.Finished, last.Status);
-                Assert.Equal(100, last.Progress);
+                Assert.Equal(DownloadStatus.Abort, host.Progress.Last().Status);
                 Assert.True(host.Progress.First().Progress < 100);
             }
         }
@@ -181,6 +179,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 Assert.Contains("NoFiuLicenseMsg", host.Messages);
                 Assert.Contains("ApplStartedMsg: Demo", host.Messages);
                 Assert.Equal(2, host.Device.OpenHandle().GetAll().Count());
+                Assert.Equal(DownloadStatus.Finished, host.Progress.Last().Status);
             }
         }
 
@@ -190,7 +189,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
             using (var host = new TestHost())
             {
                 host.Connect();
-                string rta = host.Rta("Demo", new[] { "1,{5},1 /*<properties><id>Ch_1_1</id></properties>*/", Missing });
+                string moved = "1,{5},1 /*<properties><id>Ch_1_1</id></properties>*/";
+                string rta = host.Rta("Demo", new[] { moved, Missing });
                 host.WriteFile("Demo.acm", "App1: 2\nApp2: 3\n");
                 IApplication app;
 
@@ -209,6 +209,11 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
                 host.WriteFile("Gate.acm", "App1: 1\n");
                 Assert.Equal(PluginActionResult.Succeeded, host.Download(rta, false, out app));
                 Assert.Equal(new uint[] { 1 }, host.Device.GetPart((uint)app.ApplicationParts.Cast<IApplicationPart>().Single().LowLevelId).Cores);
+
+                // A requirement with a moved and a missing channel is simulated whole.
+                rta = host.Rta("Mixed", new[] { moved + ")\nDS_IO_CH(" + Missing });
+                Assert.Equal(PluginActionResult.Succeeded, host.Download(rta, false, out app));
+                Assert.Equal(new[] { "0,{0},0", "0,{0},0" }, host.Device.GetPart((uint)app.ApplicationParts.Cast<IApplicationPart>().Single().LowLevelId).ResourceTables["g_ResourceMap"]);
             }
         }
 

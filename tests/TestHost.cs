@@ -52,6 +52,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
         internal DownloadPlugin_SmartHiL Plugin { get; private set; }
         internal List<DownloadProgressEventArgs> Progress { get; } = new List<DownloadProgressEventArgs>();
         internal string Messages { get { return this.messages.ToString(); } }
+        internal SmartHiLDevice TargetDevice { get { return (SmartHiLDevice)Field("targetDevice").GetValue(this.Plugin); } }
 
         /// <summary>Creates the plug-in for the device as the host does, with the shared or a private device handle.</summary>
         internal DownloadPlugin_SmartHiL Connect(bool privateDevice = false)
@@ -112,8 +113,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins.Tests
         {
             lock (this.Lock)
             {
-                var device = (SmartHiLDevice)Field("targetDevice").GetValue(this.Plugin);
-                Field("session").SetValue(this.Plugin, new DownloadSession(device, buildResultPath));
+                Field("session").SetValue(this.Plugin, new DownloadSession(this.TargetDevice, buildResultPath));
             }
         }
 

@@ -150,6 +150,7 @@ namespace torneTec.HostCoreServer.DownloadManagement
                 this.OnSystemInaccessible(new EventArgs());
                 this.cmnDeviceHandle.OnSystemInaccessible -= this.DeviceInaccessibleEvenListener;
                 this.cmnDeviceHandle = null;
+                this.himDeviceHandle = null;
             }
         }
         #endregion

@@ -41,6 +41,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             catch (BuildResultAccessException ex)
             {
                 this.targetDevice.ReleaseAccessRestrictions();
+                this.hasAccessRestriction = false;
                 throw ex;
             }
 

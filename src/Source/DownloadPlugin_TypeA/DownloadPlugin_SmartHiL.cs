@@ -226,10 +226,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 if (session.Succeeded)
                     OnDownloadProgress(
                         new DownloadProgressEventArgs(session.BuildResult.ApplicationName,
-                        DownloadStatus.Abort));
+                        DownloadStatus.Finished, 100));
                 else OnDownloadProgress(
                         new DownloadProgressEventArgs(session.BuildResult.ApplicationName,
-                        DownloadStatus.Finished, 100));
+                        DownloadStatus.Abort));
                 session.Dispose();
                 session = null;
             }
@@ -406,6 +406,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 EndDownloadSession();
                 return PluginActionResult.PluginInternalError;
             }
+            session.Succeeded = true;
             OnDownloadProgress(new DownloadProgressEventArgs(session.BuildResult.ApplicationName, DownloadStatus.Finished, 100, "Download succeeded"));
             EndDownloadSession();
             return PluginActionResult.Succeeded;

@@ -1059,7 +1059,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
 
             try
             {
-                buildResult.Download(this.hybridDeviceHandle.HimDeviceHandle, steerer, out app);
+                if (!buildResult.Download(this.hybridDeviceHandle.HimDeviceHandle, steerer, out app))
+                {
+                    return false;
+                }
 
                 // The number of successfully started application parts.
                 int failedStarting = 0;

@@ -121,6 +121,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                     deviceHandle.ApplicationControl.AssignCoreIDs(appId, coreIds, applicationHandle);
                     deviceHandle.ApplicationControl.Load(appId, ApplicationTarget.Target, this.GetFile(), applicationHandle);
                 }
+                else
+                {
+                    return false;
+                }
             }
 
             return true;

@@ -385,6 +385,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                         }
                     }
                 }
+                else
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -537,7 +541,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 {
                     var newAddress = kvp.Key;
                     var backendPathAndId = kvp.Value;
-                    patchEntries.Add(newAddress, backendPathAndId);
+                    patchEntries.TryAdd(newAddress, backendPathAndId);
                 }
             }
 

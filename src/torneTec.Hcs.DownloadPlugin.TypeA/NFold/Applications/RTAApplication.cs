@@ -120,6 +120,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
         }
 
         internal void SetPatchInformation(IEnumerable<KeyValuePair<string, string>> changedAddresses) {
+            this.LoadResourceRequirements();
             this.addressChanges = new Dictionary<string, string>();
 
             foreach(var changedAddress in changedAddresses) {

@@ -107,7 +107,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
 
             using (StreamReader streamReader = new StreamReader(applInfoStream)) {
                 string line = streamReader.ReadLine();
-                if (line.StartsWith(BinaryPrefix)) {
+                if (line != null && line.StartsWith(BinaryPrefix)) {
                     applInfo = new ApplicationInfo1(rtaFile, tmpDir, line);
                 }
                 else if (line == VersionSection) {
