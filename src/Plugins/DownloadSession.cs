@@ -104,7 +104,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 progressNew = 1;
             }
-            else if(progressNew == 100)
+            else if(progressNew >= 100)
             {
                 progressNew = 99; 
             }

@@ -661,6 +661,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                     while (!stream.EndOfStream)
                     {
                         string line = stream.ReadLine();
+                        if (string.IsNullOrWhiteSpace(line))
+                            continue;
                         string[] parts = line.Split(MappingSplitChar);
 
                         string appName = parts[0].Trim();

@@ -1132,7 +1132,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 return false;
             }
 
-            if (autostart)
+            if (autostart && app.ApplicationParts.All(appPart => appPart.State == ApplicationState.Running))
             {
                 // Submit a message for notifying that the application has been
                 // downloaded and started on the SmartHiL device.

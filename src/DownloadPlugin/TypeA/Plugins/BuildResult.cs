@@ -46,7 +46,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             }
 
             // 11.11.2016 Story(24391): We currently expect .rta files. (This might changes.)
-            if (Path.GetExtension(buildResultPath) != RtaFileExtension)
+            if (!string.Equals(Path.GetExtension(buildResultPath), RtaFileExtension, StringComparison.OrdinalIgnoreCase))
             {
                 if (!ApplicationBinaryBuildResult.CanDownloadDirectly(buildResultPath))
                 {

@@ -230,9 +230,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 foreach (var appPartId in appPartIds)
                 {
+                    restrictionHandles.GetValueOrDefault(appPartId)?.Dispose();
                     var restrictionHandle = deviceHandle.CreateAccessRestrictionHandle();
-                    ret &= restrictionHandle.SetLevel(level, appPartId);
                     restrictionHandles[appPartId] = restrictionHandle;
+                    ret &= restrictionHandle.SetLevel(level, appPartId);
                 }
 
             }
