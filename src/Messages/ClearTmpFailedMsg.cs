@@ -1,4 +1,5 @@
 using torneTec.Common.MessageHandler;
+using torneTec.HostCoreServer.DownloadManagement.Plugins;
 
 
 namespace torneTec.HostCoreServer.DownloadManagement.Messages
@@ -11,9 +12,9 @@ namespace torneTec.HostCoreServer.DownloadManagement.Messages
         public ClearTmpFailedMsg()
             : base(Severity.Warning)
         {
-            ModuleName = "DownloadPlugin_TypeA";
-            MainModuleNumber = 211;
-            SubModuleNumber = 49;
+            ModuleName = DownloadPlugin_SmartHiL.MODULE_NAME;
+            MainModuleNumber = DownloadPlugin_SmartHiL.MODULE_MAIN_NR;
+            SubModuleNumber = DownloadPlugin_SmartHiL.MODULE_SUB_NR;
             MessageCode = 13;
             DialogFormat = DialogFormat.Yes | DialogFormat.No;
         }

@@ -1,4 +1,5 @@
 using torneTec.Common.MessageHandler;
+using torneTec.HostCoreServer.DownloadManagement.Plugins;
 
 namespace torneTec.HostCoreServer.DownloadManagement.Messages
 {
@@ -14,9 +15,9 @@ namespace torneTec.HostCoreServer.DownloadManagement.Messages
         public CoreMappingFailedMsg(string applName)
             : base(Severity.Error)
         {
-            this.ModuleName = "DownloadPlugin_TypeA";
-            this.MainModuleNumber = 211;
-            this.SubModuleNumber = 49;
+            this.ModuleName = DownloadPlugin_SmartHiL.MODULE_NAME;
+            this.MainModuleNumber = DownloadPlugin_SmartHiL.MODULE_MAIN_NR;
+            this.SubModuleNumber = DownloadPlugin_SmartHiL.MODULE_SUB_NR;
             this.MessageCode = 47;
             this.DialogFormat = DialogFormat.ShowOkButton | DialogFormat.ShowOnClient;
             AddParameter(applName);

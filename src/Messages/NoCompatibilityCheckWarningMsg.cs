@@ -1,4 +1,5 @@
 using torneTec.Common.MessageHandler;
+using torneTec.HostCoreServer.DownloadManagement.Plugins;
 
 namespace torneTec.HostCoreServer.DownloadManagement.Messages
 {
@@ -7,9 +8,9 @@ namespace torneTec.HostCoreServer.DownloadManagement.Messages
         public NoCompatibilityCheckWarningMsg()
             : base(Severity.Warning)
         {
-            this.ModuleName = "DownloadPlugin_TypeA";
-            this.MainModuleNumber = 211;
-            this.SubModuleNumber = 49;
+            this.ModuleName = DownloadPlugin_SmartHiL.MODULE_NAME;
+            this.MainModuleNumber = DownloadPlugin_SmartHiL.MODULE_MAIN_NR;
+            this.SubModuleNumber = DownloadPlugin_SmartHiL.MODULE_SUB_NR;
             this.MessageCode = 15;
             this.DialogFormat = DialogFormat.OkImportant;
         }

@@ -98,7 +98,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 if (restriction.Granted(HimAccessRestrictionLevelAp.Download))
                 {
-                    steerer.Info("Progress", string.Format(DownloadPlugin_SmartHiL.Culture,
+                    steerer.Info(DownloadPlugin_SmartHiL.SteererCommand.ProgressInfo, string.Format(DownloadPlugin_SmartHiL.Culture,
                         TextResources.LoadingApplicationProgressMsg, this.appName));
 
                     var appInfo = new ApplicationInfo();
@@ -111,7 +111,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                     var applicationHandle = restriction.GetHandle(appId);
                     deviceHandle.ApplicationControl.SetInformation(appId, appInfo, applicationHandle);
 
-                    var coreIds = steerer.Query<IEnumerable<uint>>("CoreMapping", this.appName);
+                    var coreIds = steerer.Query<IEnumerable<uint>>(DownloadPlugin_SmartHiL.SteererCommand.CoreMappingQuery, this.appName);
                     if (coreIds == null)
                     {
                         DownloadPlugin_SmartHiL.SubmitMessage(new CoreMappingFailedMsg(this.appName));

@@ -20,14 +20,14 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 var line = reader.ReadLine();
                 switch (line)
                 {
-                    case "[Application]":
+                    case RtaInfo.BinarySection:
                         if (applicationBinary != null)
                             throw new Exception();
                         var tmpApplicationBinary = ParseApplicationBinarySection(reader);
                         tmpApplicationBinary.SetFileInfo(rtaFile, tmpDir);
                         applicationBinary = tmpApplicationBinary;
                         break;
-                    case "[File]":
+                    case RtaInfo.FileSection:
                         var tmpAdditionalFile = ParseAdditionalFileSection(reader);
                         tmpAdditionalFile.SetFileInfo(rtaFile, tmpDir);
                         additionalFiles.Add(tmpAdditionalFile);
@@ -48,7 +48,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         private static RtaApplicationBinary ParseApplicationBinarySection(StreamReader reader)
         {
             var lines = RtaInfo.ReadSection(reader);
-            if (RtaInfo.TryGetEntry("ApplicationImageFile=", lines, out var adiFile))
+            if (RtaInfo.TryGetEntry(RtaInfo.BinaryPrefix, lines, out var adiFile))
                 return new RtaApplicationBinary(adiFile);
 
             throw new BuildResultAccessException("Error while reading .rta application image file information.");
@@ -57,10 +57,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         {
             var lines = RtaInfo.ReadSection(reader);
             var ret = true;
-            ret &= RtaInfo.TryGetEntry("Name=", lines, out var name);
-            ret &= RtaInfo.TryGetEntry("Path=", lines, out var path);
-            ret &= RtaInfo.TryGetEntry("Type=", lines, out var type);
-            RtaInfo.TryGetEntry("Description=", lines, out var description);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FileNamePrefix, lines, out var name);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FilePathPrefix, lines, out var path);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FileTypePrefix, lines, out var type);
+            RtaInfo.TryGetEntry(RtaInfo.FileDescriptionPrefix, lines, out var description);
             if (ret)
                 return new RtaAdditionalFile(1, name, path, type, description);
 
@@ -80,12 +80,12 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 var line = reader.ReadLine();
                 switch (line)
                 {
-                    case "[Application]":
+                    case RtaInfo.BinarySection:
                         RtaApplicationBinary tmpApplicationBinary = ParseApplicationBinarySection(reader);
                         tmpApplicationBinary.SetFileInfo(rtaFile, tmpDir);
                         AddApplicationBinary(tmpApplicationBinary);
                         break;
-                    case "[File]":
+                    case RtaInfo.FileSection:
                         var tmpAdditionalFile = ParseAdditionalFileSection(reader);
                         tmpAdditionalFile.SetFileInfo(rtaFile, tmpDir);
                         AddDownloadFileInfo(tmpAdditionalFile);
@@ -102,10 +102,10 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         {
             var lines = RtaInfo.ReadSection(reader);
             var ret = true;
-            ret &= RtaInfo.TryGetEntry("ApplicationNumber=", lines, out var numberStr);
-            ret &= RtaInfo.TryGetEntry("ApplicationImageFile=", lines, out var adiFile);
-            ret &= RtaInfo.TryGetEntry("Name=", lines, out var name);
-            ret &= RtaInfo.TryGetEntry("ID=", lines, out var id);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.ApplicationNumberPrefix, lines, out var numberStr);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.BinaryPrefix, lines, out var adiFile);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FileNamePrefix, lines, out var name);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.IdPrefix, lines, out var id);
             ret &= uint.TryParse(numberStr, out var number);
             if (ret)
                 return new RtaApplicationBinary(number, id, adiFile, name);
@@ -118,11 +118,11 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             var ret = true;
             uint? number = null;
             string? numberStr;
-            ret &= RtaInfo.TryGetEntry("Name=", lines, out var name);
-            ret &= RtaInfo.TryGetEntry("Path=", lines, out var path);
-            ret &= RtaInfo.TryGetEntry("Type=", lines, out var type);
-            RtaInfo.TryGetEntry("Description=", lines, out var description);
-            if (RtaInfo.TryGetEntry("ApplicationNumber=", lines, out numberStr))
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FileNamePrefix, lines, out var name);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FilePathPrefix, lines, out var path);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.FileTypePrefix, lines, out var type);
+            RtaInfo.TryGetEntry(RtaInfo.FileDescriptionPrefix, lines, out var description);
+            if (RtaInfo.TryGetEntry(RtaInfo.ApplicationNumberPrefix, lines, out numberStr))
             {
                 ret &= uint.TryParse(numberStr, out var u);
                 number = u;

@@ -106,7 +106,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 foreach (string channelName in hwCheckResult.MissingChannels)
                 {
-                    if (channelName != "0,{0},0")
+                    if (channelName != DownloadPlugin_SmartHiL.DS_IO_NONE)
                     {
                         compatibilityStates |= HardwareCompatibilityStates.IsPatchingNeeded;
                         break;

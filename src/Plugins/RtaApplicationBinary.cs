@@ -7,8 +7,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
     using torneTec.HostCoreServer.DownloadManagement.Messages;
 
     internal class RtaApplicationBinary {
-        private const string ResourceRequirementPrefix = "DS_IO_CH(";
-        private const string ResourceRequirementPostfix = ")";
+        private const string ResourceRequirementPrefix = DownloadPlugin_SmartHiL.RESOURCE_ENTRY_PREFIX;
+        private const string ResourceRequirementPostfix = DownloadPlugin_SmartHiL.RESOURCE_ENTRY_SUFFIX;
 
         private readonly uint index;
         private readonly string id;
@@ -55,7 +55,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
             this.addressChanges = new Dictionary<string, string>();
 
             try {
-                using (Stream stream = ZipFileHelper.GetStreamFromZipEntry(this.rtaFile, Path.Combine(Path.GetDirectoryName(this.archivePath.Replace('\\', '/')), "ResourceTable.map")))
+                using (Stream stream = ZipFileHelper.GetStreamFromZipEntry(this.rtaFile, Path.Combine(Path.GetDirectoryName(this.archivePath.Replace('\\', '/')), RtaBuildResult.ResourceTableEntry)))
                 using (StreamReader reader = new StreamReader(stream)) {
                     bool isXMD = (reader.Peek() == '#');
                     if (isXMD) {

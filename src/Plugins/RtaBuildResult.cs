@@ -252,8 +252,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 if (restriction.Granted(HimAccessRestrictionLevelAp.Download))
                 {
                     // 11.11.2016 Story(24391): Needed for the ResourceTable.map patch.
-                    var checkResult = (CompatibilityCheckResult)steerer.Query("CheckResult");
-                    bool patchOptionalChannels = (bool)steerer.Query("PatchDivergingChannels");
+                    var checkResult = (CompatibilityCheckResult)steerer.Query(DownloadPlugin_SmartHiL.SteererCommand.CheckResultQuery);
+                    bool patchOptionalChannels = (bool)steerer.Query(DownloadPlugin_SmartHiL.SteererCommand.PatchDivergingChannelsQuery);
 
                     HashSet<string> simulatedRequirements;
                     var resourcePatches = CalculateResourcePatches(appPartsById, checkResult, patchOptionalChannels,
@@ -274,7 +274,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                             foreach (var resource in kvp.Value.GetRequiredResources(req))
                             {
                                 // 26.11.2017 Story(21426): Bypassing signals do not need fiu.
-                                if (resource == "0,{0},0")
+                                if (resource == DownloadPlugin_SmartHiL.DS_IO_NONE)
                                 {
                                     requiresFiu = false;
                                 }
@@ -324,7 +324,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                         foreach (var kvp in appPartsById)
                         {
                             var appId = kvp.Key;
-                            steerer.Info("Progress", string.Format(DownloadPlugin_SmartHiL.Culture,
+                            steerer.Info(DownloadPlugin_SmartHiL.SteererCommand.ProgressInfo, string.Format(DownloadPlugin_SmartHiL.Culture,
                                 TextResources.LoadingApplicationProgressMsg, kvp.Value.Name));
 
                             var appInfo = new ApplicationInfo();
@@ -341,7 +341,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                                 requiredFiuCountByAppId[appId], requiredFiuCount, applicationHandle);
 
                             // 15.11.2016 Custom mapping and manual selection should not be used together.
-                            var coreIds = steerer.Query<IEnumerable<uint>>("CoreMapping", kvp.Value.Name);
+                            var coreIds = steerer.Query<IEnumerable<uint>>(DownloadPlugin_SmartHiL.SteererCommand.CoreMappingQuery, kvp.Value.Name);
                             if (coreIds == null)
                             {
                                 DownloadPlugin_SmartHiL.SubmitMessage(
@@ -357,7 +357,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                             // is patched.
                             if (IsPatchRequired(checkResult, patchOptionalChannels) && resourcePatches[appId].Count != 0)
                             {
-                                deviceHandle.ApplicationControl.SetResourceMappingTable(appId, "g_ResourceMap",
+                                deviceHandle.ApplicationControl.SetResourceMappingTable(appId, DownloadPlugin_SmartHiL.RESOURCE_MAP,
                                     resourcePatches[appId], applicationHandle);
                             }
 
@@ -520,7 +520,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                                 {
                                     var reqMatch = Regex.Match(req, @"(.*)/\*<properties><id>(.*)</id></properties>\*/");
                                     var reqId = reqMatch.Success ? reqMatch.Groups[2].Value : req;
-                                    patchEntries[reqId] = "0,{0},0";
+                                    patchEntries[reqId] = DownloadPlugin_SmartHiL.DS_IO_NONE;
                                 }
                             }
                         }
@@ -628,7 +628,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 foreach (var missing in checkResult.HwCheckResult.MissingChannels)
                 {
-                    if (!missing.StartsWith("0,{0},0"))
+                    if (!missing.StartsWith(DownloadPlugin_SmartHiL.DS_IO_NONE))
                     {
                         missingAddresses[GetRequirementForAddress(missing)] = true;
                     }

@@ -1055,7 +1055,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             app = null;
 
             // Whether the downloaded application should be started after the download is completed.
-            bool autostart = steerer.Query<bool>("AutoStart");
+            bool autostart = steerer.Query<bool>(DownloadPlugin_SmartHiL.SteererCommand.AutoStartQuery);
 
             try
             {
