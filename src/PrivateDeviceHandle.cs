@@ -111,7 +111,7 @@ namespace torneTec.HostCoreServer.DownloadManagement
                 {
                     if (this.cmnDeviceHandle != null)
                     {
-                        this.cmnDeviceHandle.OnSystemInaccessible -= this.DeviceInaccessibleEvenListener;
+                        this.cmnDeviceHandle.OnSystemInaccessible -= this.DeviceInaccessibleEventListener;
                     }
                     this.deviceProvider.Dispose();
                 }
@@ -135,7 +135,7 @@ namespace torneTec.HostCoreServer.DownloadManagement
                 this.cmnDeviceHandle = this.deviceProvider.GetDeviceHandle();
                 if (this.cmnDeviceHandle != null)
                 {
-                    this.cmnDeviceHandle.OnSystemInaccessible += this.DeviceInaccessibleEvenListener;
+                    this.cmnDeviceHandle.OnSystemInaccessible += this.DeviceInaccessibleEventListener;
                     var basicWrapper = (IBasicDeviceHandleWrp)this.CommonDeviceHandle;
                     this.himDeviceHandle = (IHimDeviceHandle)basicWrapper.BasicDeviceHandle;
                     this.OnSystemAccessible(new EventArgs());
@@ -143,12 +143,12 @@ namespace torneTec.HostCoreServer.DownloadManagement
             }
         }
 
-        private void DeviceInaccessibleEvenListener(object sender, EventArgs args)
+        private void DeviceInaccessibleEventListener(object sender, EventArgs args)
         {
             lock (this.initLock)
             {
                 this.OnSystemInaccessible(new EventArgs());
-                this.cmnDeviceHandle.OnSystemInaccessible -= this.DeviceInaccessibleEvenListener;
+                this.cmnDeviceHandle.OnSystemInaccessible -= this.DeviceInaccessibleEventListener;
                 this.cmnDeviceHandle = null;
                 this.himDeviceHandle = null;
             }

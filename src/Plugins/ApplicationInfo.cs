@@ -48,8 +48,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         private static RtaApplicationBinary ParseApplicationBinarySection(StreamReader reader)
         {
             var lines = RtaInfo.ReadSection(reader);
-            if (RtaInfo.TryGetEntry(RtaInfo.BinaryPrefix, lines, out var adiFile))
-                return new RtaApplicationBinary(adiFile);
+            if (RtaInfo.TryGetEntry(RtaInfo.BinaryPrefix, lines, out var imageFile))
+                return new RtaApplicationBinary(imageFile);
 
             throw new BuildResultAccessException("Error while reading .rta application image file information.");
         }
@@ -103,12 +103,12 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             var lines = RtaInfo.ReadSection(reader);
             var ret = true;
             ret &= RtaInfo.TryGetEntry(RtaInfo.ApplicationNumberPrefix, lines, out var numberStr);
-            ret &= RtaInfo.TryGetEntry(RtaInfo.BinaryPrefix, lines, out var adiFile);
+            ret &= RtaInfo.TryGetEntry(RtaInfo.BinaryPrefix, lines, out var imageFile);
             ret &= RtaInfo.TryGetEntry(RtaInfo.FileNamePrefix, lines, out var name);
             ret &= RtaInfo.TryGetEntry(RtaInfo.IdPrefix, lines, out var id);
             ret &= uint.TryParse(numberStr, out var number);
             if (ret)
-                return new RtaApplicationBinary(number, id, adiFile, name);
+                return new RtaApplicationBinary(number, id, imageFile, name);
 
             throw new BuildResultAccessException("Error while reading .rta application image file information.");
         }

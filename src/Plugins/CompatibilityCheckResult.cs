@@ -125,7 +125,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             }
         }
 
-        internal HardwareCompatibilityStates CompatibiliyStates
+        internal HardwareCompatibilityStates CompatibilityStates
         {
             get
             {

@@ -249,7 +249,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             {
                 CompatibilityCheckResult compatibilityCheck = targetDevice.CheckHardwareCompatibility(session.BuildResult, comparer);
                 session.CompatibilityCheckResult = compatibilityCheck;
-                compatibility = compatibilityCheck.CompatibiliyStates;
+                compatibility = compatibilityCheck.CompatibilityStates;
             }
             catch (DeviceAccessException)
             {
@@ -367,8 +367,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                             if (mapping == null)
                                 mapping = ParseApplicationCoreMappingFile(coreMappingFile);
 
-                            var invoke = new ArrayList(pArgs);
-                            string applicationName = (string)invoke[0];
+                            var args = new ArrayList(pArgs);
+                            string applicationName = (string)args[0];
                             return mapping[applicationName];
                         };
                     }

@@ -189,23 +189,23 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             // 11.11.2016 Story(24391): The topology serves as an IResource.
             this.CreateTopology();
 
-            var checkOk = HardwareCompatibilityStates.Empty;
+            var compatibilityStates = HardwareCompatibilityStates.Empty;
 
             var hwCheckResult = downloadCompatibilityCheck.Check(topology, targetTopology, allRequiredResources, comparer);
             this.LoadFiuConfiguration();
             var fiuCheckResult = FiuConfigCheck.Check(targetTopology, fiuConfigurationEntries);
 
             // 11.11.2016 Story(24391): Enough cores?
-            var requiredCoreCount = deviceHandle.ApplicationControl.GetSystemCoreIDs(CoreSelection.All).Count();
-            if (this.rtaInfo.NumberOfApplications > requiredCoreCount)
+            var coreCount = deviceHandle.ApplicationControl.GetSystemCoreIDs(CoreSelection.All).Count();
+            if (this.rtaInfo.NumberOfApplications > coreCount)
             {
                 DownloadPlugin_SmartHiL.SubmitMessage(
                     new NotEnoughCoresMsg(this.rtaInfo.NumberOfApplications + 1));
 
-                checkOk |= HardwareCompatibilityStates.InconsistentTarget;
+                compatibilityStates |= HardwareCompatibilityStates.InconsistentTarget;
             }
 
-            CompatibilityCheckResult checkResult = new CompatibilityCheckResult(hwCheckResult, fiuCheckResult, checkOk);
+            CompatibilityCheckResult checkResult = new CompatibilityCheckResult(hwCheckResult, fiuCheckResult, compatibilityStates);
 
             // 15.11.2016 We need to store the new patch information. But we don't know, which
             // resources have changed yet. Therefore we copy the information of all resources

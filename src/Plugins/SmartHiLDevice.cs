@@ -1065,7 +1065,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 }
 
                 // The number of successfully started application parts.
-                int failedStarting = 0;
+                int startedParts = 0;
 
                 // Acquire temporarily an application access restriction.
                 using (ApplicationRestrictionHandle restrictionHandle = new ApplicationRestrictionHandle(this.hybridDeviceHandle.HimDeviceHandle, from appPart in app.ApplicationParts select appPart.RuntimeId))
@@ -1084,7 +1084,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                                     break;
                                 }
 
-                                failedStarting++;
+                                startedParts++;
                             }
                             else
                             {
@@ -1094,11 +1094,11 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                     }
                 }
 
-                int totalStarted = 1;
+                int partNumber = 1;
                 foreach (SmartHiLApplication.Part appPart in app.ApplicationParts)
                 {
-                    appPart.State = failedStarting >= totalStarted ? ApplicationState.Running : ApplicationState.Stopped;
-                    ++totalStarted;
+                    appPart.State = startedParts >= partNumber ? ApplicationState.Running : ApplicationState.Stopped;
+                    ++partNumber;
                 }
 
                 app.DeviceId = this.deviceId;
