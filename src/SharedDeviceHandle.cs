@@ -52,7 +52,7 @@ namespace torneTec.HostCoreServer.DownloadManagement
             {
                 if (this.cmnDeviceHandle == null)
                 {
-                    throw new DeviceAccessException(string.Format("No CommonDeviceHandle for target system."));
+                    throw new DeviceAccessException("No CommonDeviceHandle for target system.");
                 }
                 return this.cmnDeviceHandle;
             }
@@ -67,7 +67,7 @@ namespace torneTec.HostCoreServer.DownloadManagement
             {
                 if (this.himDeviceHandle == null)
                 {
-                    throw new DeviceAccessException(string.Format("No HimDeviceHandle for target system."));
+                    throw new DeviceAccessException("No HimDeviceHandle for target system.");
                 }
                 return this.himDeviceHandle;
             }

@@ -15,7 +15,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
     {
         private class AllOkResult : IResult
         {
-            internal static readonly CompatibilityCheckResult.AllOkResult Instance = new CompatibilityCheckResult.AllOkResult();
+            internal static readonly AllOkResult Instance = new AllOkResult();
 
             public IEnumerable<string> ChannelsWithChangedInternalLoad
             {
@@ -83,7 +83,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
 
         internal static CompatibilityCheckResult CreateDefault()
         {
-            return new CompatibilityCheckResult(CompatibilityCheckResult.AllOkResult.Instance, new FiuConfigCheckResult(), HardwareCompatibilityStates.None);
+            return new CompatibilityCheckResult(AllOkResult.Instance, new FiuConfigCheckResult(), HardwareCompatibilityStates.None);
         }
         internal CompatibilityCheckResult(IResult hwCheckResult, FiuConfigCheckResult fiuCheckResult, HardwareCompatibilityStates state)
         {

@@ -273,9 +273,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             if (session == null)
                 throw new DownloadException("No download session has been initialized!");
 
-            applications = new List<IApplication>(
-                               from app in session.ConflictingApplications
-                               select (IApplication)app);
+            applications = new List<IApplication>(session.ConflictingApplications);
             return PluginActionResult.Succeeded;
         }
         #endregion CheckApplicationConflicts
@@ -459,8 +457,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 apps = session.LoadedApplications;
             else apps = targetDevice.Applications;
 
-            IApplication[] loadedApps = apps.ToArray();
-            return loadedApps;
+            return apps.ToArray();
         }
 
         public IApplication GetLoadedApplication(string buildResultPath)
@@ -635,9 +632,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
             if (!coreIdsFree.GetEnumerator().MoveNext())
                 throw new DeviceAccessException("No free CPU cores available.");
 
-            UInt32[] coreIds = new UInt32[] { coreIdsFree.First() };
-
-            return coreIds;
+            return new UInt32[] { coreIdsFree.First() };
         }
 
         private static string GetApplicationCoreMappingFile(string buildResult)

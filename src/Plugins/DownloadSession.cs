@@ -73,9 +73,9 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
 
         protected virtual void Dispose(bool disposing)
         {
-            if (this.disposed == false)
+            if (!this.disposed)
             {
-                if (disposing == true)
+                if (disposing)
                 {
                     if(this.buildResult != null)
                     {
@@ -84,7 +84,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
 
                     this.progress = 0;  
                 }
-                if(this.hasAccessRestriction == true)
+                if(this.hasAccessRestriction)
                 {
                     this.targetDevice.ReleaseAccessRestrictions();
                     this.hasAccessRestriction = false;

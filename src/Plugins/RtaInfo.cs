@@ -221,7 +221,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
 
         protected void AddDownloadFileInfo(RtaAdditionalFile fileInfo) {
             if (fileInfo.ApplicationIndex != null) {
-                uint applicationIndex = (uint)fileInfo.ApplicationIndex.Value;
+                uint applicationIndex = fileInfo.ApplicationIndex.Value;
                 List<RtaAdditionalFile> fileInfos;
                 if (!this.additionalFiles.TryGetValue(applicationIndex, out fileInfos)) {
                     fileInfos = new List<RtaAdditionalFile>();

@@ -147,7 +147,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
 
         readonly private IHimDeviceHandle handle;
 
-        private EventHandler anonymousEventsRefreshDisplay;
+        private EventHandler refreshDisplay;
         #endregion
 
         internal SmartHiLApplication(ulong id, uint partsCount, IHimDeviceHandle handle) {
@@ -298,8 +298,8 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
         }
 
         public event EventHandler RefreshDisplay {
-            add { this.anonymousEventsRefreshDisplay = (EventHandler)Delegate.Combine(this.anonymousEventsRefreshDisplay, value); }
-            remove { this.anonymousEventsRefreshDisplay = (EventHandler)Delegate.Remove(this.anonymousEventsRefreshDisplay, value); }
+            add { this.refreshDisplay = (EventHandler)Delegate.Combine(this.refreshDisplay, value); }
+            remove { this.refreshDisplay = (EventHandler)Delegate.Remove(this.refreshDisplay, value); }
         }
 
         public bool TryGetPreSelectionId(object selectedItem, out string preSelectionId) {
@@ -354,7 +354,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
                     }
                     ++nHasMetaData;
                 }
-                return (unchecked((uint)nHasMetaData) == this.partsCount);
+                return nHasMetaData == this.partsCount;
             }
         }
 
@@ -362,7 +362,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins {
 
         #endregion
 
-        #region Public ovverrides
+        #region Public overrides
         public override bool Equals(object obj) {
             SmartHiLApplication app = obj as SmartHiLApplication;
             if (object.ReferenceEquals(app, null)) {

@@ -74,8 +74,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         private Dictionary<ulong, SmartHiLApplication> applications;
 
         /// <summary>
-        /// The on_state flag for indicating <see cref="Dispose()"/> is called 
-        /// or not.
+        /// The flag indicating whether <see cref="Dispose()"/> has been called.
         /// </summary>
         private bool disposed;
 
@@ -368,8 +367,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
                 {
                     if (published_app.CanPublish || published_app.Published)
                     {
-                        SmartHiLApplication announced_app = published_app;
-                        this.syncEventsToBeSent.Add(() => value(this, new ApplicationEventArgs(ApplicationAction.Added, announced_app)));
+                        this.syncEventsToBeSent.Add(() => value(this, new ApplicationEventArgs(ApplicationAction.Added, published_app)));
                     }
                 }
 
@@ -898,8 +896,7 @@ namespace torneTec.HostCoreServer.DownloadManagement.Plugins
         /// </returns>
         private bool TryQueryApplicationPartData<T>(uint appPartId, Func<uint, T> f_query, out T data)
         {
-            byte status = TryQueryApplicationPartDataExtended(appPartId, f_query, out data);
-            return status == 0;
+            return TryQueryApplicationPartDataExtended(appPartId, f_query, out data) == 0;
         }
 
         /// <summary>
